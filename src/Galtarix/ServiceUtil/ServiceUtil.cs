@@ -118,8 +118,9 @@ namespace Galtarix.ServiceUtil
                         {
                             if (bTryShortPath)
                             {
-                                // This reuses sbShortPath but compares against strShortPath, which
-                                // still holds the target's short form computed earlier.
+                                // sbShortPath still holds the target's short form; it is emptied so
+                                // that a launcher with no short path (a missing file) cannot match.
+                                sbShortPath.Length = 0;
                                 GetShortPathName(strMatchedPath, sbShortPath, cm_maxPath);
                                 if (strShortPath.Equals(sbShortPath.ToString(), StringComparison.OrdinalIgnoreCase))
                                 {

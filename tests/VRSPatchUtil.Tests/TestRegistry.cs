@@ -22,5 +22,10 @@ namespace VRSPatchUtil.Tests
         {
             get { return Registry.LocalMachine; }
         }
+
+        public static RegistryKey ClassesRoot
+        {
+            get { return Registry.ClassesRoot; }
+        }
     }
 }

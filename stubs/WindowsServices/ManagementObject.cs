@@ -32,13 +32,14 @@ namespace System.Management
             using (RegistryKey oKey = oService.OpenKey(false))
             {
                 int nStart = (int)oKey.GetValue("Start", 3);
+                int nType = (int)oKey.GetValue("Type", 0x10);
                 m_oProperties["PathName"] = oKey.GetValue("ImagePath");
                 m_oProperties["DisplayName"] = oKey.GetValue("DisplayName");
                 m_oProperties["Description"] = oKey.GetValue("Description");
                 m_oProperties["StartName"] = oKey.GetValue("ObjectName");
                 m_oProperties["StartMode"] = nStart >= 0 && nStart < s_astrStartModes.Length ? s_astrStartModes[nStart] : "Unknown";
-                m_oProperties["ServiceType"] = ((int)oKey.GetValue("Type", 0x10) & 0x20) != 0 ? "Share Process" : "Own Process";
-                m_oProperties["DesktopInteract"] = ((int)oKey.GetValue("Type", 0x10) & 0x100) != 0;
+                m_oProperties["ServiceType"] = (nType & 0x20) != 0 ? "Share Process" : "Own Process";
+                m_oProperties["DesktopInteract"] = (nType & 0x100) != 0;
                 m_oProperties["State"] = s_astrStates[(int)eStatus];
                 m_oProperties["Started"] = bRunning;
                 m_oProperties["AcceptStop"] = bRunning;

@@ -47,8 +47,15 @@ class KfxRegGacAsmUtil
 
         if (!string.IsNullOrEmpty(strAsm))
         {
-            // Bind to the assembly.
-            System.Reflection.Assembly asm = System.Reflection.Assembly.Load((string)strAsm);
+            // Bind to the assembly; one that is not installed leaves asm null.
+            System.Reflection.Assembly asm = null;
+            try
+            {
+                asm = System.Reflection.Assembly.Load((string)strAsm);
+            }
+            catch (FileNotFoundException)
+            {
+            }
             if (asm != null)
             {
                 Publish pub = new Publish();

@@ -63,6 +63,7 @@ namespace VRSPatchUtil.Tests
                 Assert.Contains(strFullName, Gacutil("-l ComSample"));
                 Assert.True(oUtil.GacRemove(strFullName));
                 Assert.DoesNotContain(strFullName, Gacutil("-l ComSample"));
+                Assert.False(oUtil.GacRemove("NoSuchAssembly, Version=1.0.0.0, Culture=neutral, PublicKeyToken=0123456789abcdef"));
             }
             finally
             {

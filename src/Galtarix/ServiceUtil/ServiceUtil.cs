@@ -147,7 +147,8 @@ namespace Galtarix.ServiceUtil
 
         public bool StartService(string strServiceName,ref bool bAlreadyStarted)
         {
-            return StartService(new ServiceController(strServiceName),ref bAlreadyStarted);
+            using (ServiceController oService = new ServiceController(strServiceName))
+                return StartService(oService,ref bAlreadyStarted);
         }
 
         private bool StartService(ServiceController oService,ref bool bAlreadyStarted)

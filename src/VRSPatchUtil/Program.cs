@@ -81,7 +81,7 @@ namespace VRSPatchUtil
             IntPtr hWnd = Process.GetCurrentProcess().MainWindowHandle;
             ShowWindow(hWnd, SW_MINIMIZE);
             // Stays -1 when neither mode switch is present, so the process exits with -1.
-            int nResult = -1;
+            int nResult = c_errInvalidArgs;
             // The log is opened in append mode, so every run adds to the same file in the temp
             // folder.
             using (StreamWriter oLogger = new StreamWriter(Path.Combine(Environment.GetEnvironmentVariable("temp"), "VRSPatchUtil.log"), true))
@@ -166,9 +166,8 @@ namespace VRSPatchUtil
                 string strError = string.Format("An error has occurred while backing up SharedLicenseServerFileUnc value from Registry: {0}", ex.StackTrace);
                 oLogger.WriteLine(strError);
             }
-            // c_errInvalidArgs + 2 evaluates to 1, so a run with nothing to back up, or one that
-            // threw, returns 1 rather than 0.
-            return nResult > 0 ? c_errSuccess : c_errInvalidArgs + 2;
+            // A run with nothing to back up, or one that threw, returns 1 rather than 0.
+            return nResult > 0 ? c_errSuccess : 1;
         }
 
         #endregion
@@ -254,8 +253,8 @@ namespace VRSPatchUtil
 
             //Remove Patch Installer Updates.ini Setting Key.
             string strComUpdateDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            // Updates.ini is read under the Galtarix folder, while the settings files are deleted
-            // from the Galtarix folder below.
+            // Updates.ini is read from the Galtarix\Vrs folder, and the settings files below are
+            // deleted from its Scanner Settings subfolder.
             string strComUpdateFile = string.Format(@"{0}\Galtarix\Vrs\Updates.ini", strComUpdateDir);
             if (bUpdatePatch)
             {

@@ -86,16 +86,16 @@ namespace Galtarix.ServiceUtil
                         // longer than 3 characters is truncated.
                         if (nExe + 4 == strSvcPathName.Length)
                         {//no params
-                            string[] strExeOmly = { strSvcPathName };
-                            astrNames = strExeOmly;
+                            string[] strExeOnly = { strSvcPathName };
+                            astrNames = strExeOnly;
 
                         }
                         else
                         {
                             if (nExe + 4 < strSvcPathName.Length)
                             {// remove params only
-                                string[] strExeOmly = { strSvcPathName.Substring(0, nExe + 4) };
-                                astrNames = strExeOmly;
+                                string[] strExeOnly = { strSvcPathName.Substring(0, nExe + 4) };
+                                astrNames = strExeOnly;
 
                             }//else // name mismatch, do nothing i.e. astr = null
                         }

@@ -48,10 +48,10 @@ class KfxRegGacAsmUtil
         if (!string.IsNullOrEmpty(strAsm))
         {
             // Bind to the assembly; one that is not installed leaves asm null.
-            System.Reflection.Assembly asm = null;
+            Assembly asm = null;
             try
             {
-                asm = System.Reflection.Assembly.Load((string)strAsm);
+                asm = Assembly.Load(strAsm);
             }
             catch (FileNotFoundException)
             {
